@@ -1,0 +1,76 @@
+using System;
+using System.Collections;
+using System.Management.Automation;
+using System.Management.Automation.Provider;
+using System.Management.Automation.Runspaces;
+using MongoDB.Driver;
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
+
+namespace ViewAgentCommands
+{
+    [Cmdlet(VerbsCommon.Remove, "DBRecords")]
+    public class RemoveCommand : PSCmdlet
+    {
+        #region Cmdlet Parameters
+        [Parameter(Position = 0, Mandatory = true)]
+        public string CollectionName
+        {
+            get { return collectionName; }
+            set { collectionName = value; }
+        }
+        /// <summary>
+        /// Condition and Hash share position 1; a string wins when both are set.
+        /// </summary>
+        [Parameter(Position = 1)]
+        public string Condition
+        {
+            get { return searchPattern; }
+            set { searchPattern = value; }
+        }
+        [Parameter(Position = 1)]
+        public Hashtable Hash
+        {
+            get { return hash; }
+            set { hash = value; }
+        }
+
+        #endregion
+        #region Cmdlet Protected Methods
+        protected override void ProcessRecord()
+        {
+            base.ProcessRecord();
+            MongoDBSingleton mongoDB = MongoDBSingleton.Instance;
+            MongoServer server = mongoDB.Sever;
+            if (server != null)
+            {
+                MongoDatabase database = server.GetDatabase(mongoDB.MongoDBName);
+                MongoCollection<BsonDocument> coll = database.GetCollection(collectionName);
+                if (coll != null)
+                {
+                    QueryDocument query = null;
+                    // A missing query deletes nothing, so an empty Hashtable or string cannot
+                    // remove every record.
+                    if (searchPattern != null && searchPattern != string.Empty)
+                    {
+                        query = BsonSerializer.Deserialize<QueryDocument>(searchPattern);
+                    }
+                    else if(hash != null && hash.Count > 0)
+                    {
+                        query = new QueryDocument(hash);
+                    }
+                    if (query != null)
+                        coll.Remove(query);
+                }
+            }
+            else
+                throw new Exception("Error in Remove-DBRecords Cmdlet");
+        }
+        #endregion
+        #region Cmdlet Private fields
+        private string collectionName;
+        private string searchPattern;
+        private Hashtable hash;
+        #endregion
+    }
+}
