@@ -63,7 +63,10 @@ namespace ViewAgentCommands
                             sb.Append(this.SerializeObject(item, item.GetType(), currentLevel + 1));
                         }
                         else
-                            sb.Append(" null");
+                        {
+                            sb.Append(first ? "null" : ", null");
+                            first = false;
+                        }
                     }
                 }
                 sb.Append("]");
