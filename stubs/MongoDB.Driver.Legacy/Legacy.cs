@@ -73,13 +73,9 @@ namespace MongoDB.Driver
         // Changes the first match only.
         public WriteConcernResult Update(QueryDocument query, UpdateDocument update)
         {
-            ReplaceOneResult replaced = null;
-            UpdateResult updated = null;
-            if (IsReplacement(update))
-                replaced = collection.ReplaceOne(Filter(query), update);
-            else
-                updated = collection.UpdateOne(Filter(query), update);
-            long matched = replaced != null ? replaced.MatchedCount : updated.MatchedCount;
+            long matched = IsReplacement(update)
+                ? collection.ReplaceOne(Filter(query), update).MatchedCount
+                : collection.UpdateOne(Filter(query), update).MatchedCount;
             return new WriteConcernResult(new BsonDocument
             {
                 { "ok", 1 }, { "n", (int)matched }, { "updatedExisting", matched > 0 }
