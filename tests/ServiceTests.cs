@@ -12,9 +12,10 @@ namespace Tests
             using (Process service = Agent.Start("mono-service", "--no-daemon \"" + Agent.Exe + "\""))
             {
                 Assert.Equal("{\"success\":1, \"results\":1}", Agent.Alive());
+                int logged = Agent.Log.Length;
                 Agent.Start("kill", "-TERM " + service.Id).WaitForExit();
                 Assert.True(service.WaitForExit(30000));
-                Assert.Contains("Stopping agent", Agent.Log);
+                Assert.Contains("Stopping agent", Agent.Log.Substring(logged));
             }
         }
 
