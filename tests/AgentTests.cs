@@ -25,6 +25,7 @@ namespace Tests
         public void CmdletAnswersWhatItWrote()
         {
             Assert.Equal("{\"success\":1, \"results\":\"a b\"}", Agent.Get("cmd=Convert-StringToJSON&Value=a%20b").Item2);
+            Assert.Equal("{\"success\":1, \"results\":\"Zo\u00eb\"}", Agent.Get("cmd=Convert-StringToJSON&Value=Zo%C3%AB").Item2);
         }
 
         [Fact]
@@ -34,6 +35,8 @@ namespace Tests
                          "parameters: Condition.\"}", Agent.Get("cmd=Find-OneDBRecord&CollectionName=c").Item2);
             Assert.Equal("{\"success\":0, \"results\":\"The term 'Get-Nothing' is not recognized as the name of a cmdlet, " +
                          "function, script file, or operable program.\"}", Agent.Get("cmd=Get-Nothing").Item2);
+            Assert.Equal("{\"success\":0, \"results\":\"End of file in JSON string. '\\\"x'.\"}",
+                         Agent.Get("cmd=Find-DBRecords&CollectionName=c&Condition=%7B%22a%22%3A%20%22x").Item2);
         }
 
         [Fact]

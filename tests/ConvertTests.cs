@@ -47,11 +47,12 @@ namespace Tests
         }
 
         [Fact]
-        public void ConvertToJSONWritesArraysByHandAndNeedsAValue()
+        public void ConvertToJSONWritesArraysByHandAndNullWithoutAValue()
         {
             var value = new object[] { new Dictionary<string, int> { { "a", 1 } }, "x", null, new object[] { true } };
             Assert.Equal("[{\"a\":1}, \"x\", null, [true]]", Shell.One("ConvertTo-JSON", "Value", value));
-            Assert.Throws<CmdletInvocationException>(() => Shell.Run("ConvertTo-JSON"));
+            Assert.Equal("[1, 2]", Shell.One("ConvertTo-JSON", "Value", new[] { 1, 2 }));
+            Assert.Equal("null", Shell.One("ConvertTo-JSON"));
         }
     }
 }

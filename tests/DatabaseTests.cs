@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Linq;
+using System.Management.Automation;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using Xunit;
@@ -92,10 +93,13 @@ namespace Tests
         {
             Run("Insert-DBRecord", "Value", "{\"a\": 1}");
             Run("Insert-DBRecord", "Value", "{\"a\": 1}");
+            Run("Insert-DBRecord", "Value", "{\"a\": 2}");
 
             Assert.Empty(Run("FindAndModify-DBRecords", "Condition", "{\"a\": 1}", "Value", "{\"b\": 2}", "SetMode", true));
-            Assert.Equal("[{ \"a\" : 1, \"b\" : 2 }, { \"a\" : 1 }]", Shell.One("Convert-HashToJSON", "Value",
+            Run("FindAndModify-DBRecords", "Condition", new PSObject(new Hashtable { { "a", 2 } }), "Value", "{\"$set\": {\"c\": 3}}");
+            Assert.Equal("[{ \"a\" : 1, \"b\" : 2 }, { \"a\" : 1 }, { \"a\" : 2, \"c\" : 3 }]", Shell.One("Convert-HashToJSON", "Value",
                 Run("Find-DBRecordObjects", "Condition", "{}").Single()));
+            Assert.Throws<CmdletInvocationException>(() => Run("FindAndModify-DBRecords", "Condition", 5, "Value", "{\"b\": 3}"));
         }
 
         [Fact]

@@ -57,6 +57,10 @@ namespace ViewAgentCommands
                 if (coll != null && value != string.Empty)
                 {
                     QueryDocument query = null;
+                    if (condition is PSObject)
+                    {
+                        condition = ((PSObject)condition).BaseObject;
+                    }
                     if (condition is string)
                     {
                         query = BsonSerializer.Deserialize<QueryDocument>((string)condition);
@@ -65,6 +69,8 @@ namespace ViewAgentCommands
                     {
                         query = new QueryDocument((Hashtable)condition);
                     }
+                    else
+                        throw new Exception("Error in FindAndModify-DBRecord Cmdlet. Condition must be a JSON string or a Hashtable");
 
                     UpdateDocument updateDoc;
                     // The -SetMode rule matches Update-DBRecord: Value fields are wrapped in $set;

@@ -129,7 +129,7 @@ namespace ViewAgentCommands
     /// <summary>
     /// Returns matches as Hashtables for direct use in scripts instead of JSON text.
     /// </summary>
-    [Cmdlet(VerbsCommon.Find, "DBRecordObjects")]
+    [Cmdlet(VerbsCommon.Find, "DBRecordObjects", DefaultParameterSetName = "Condition")]
     public class FindCommandObject : PSCmdlet
     {
         #region Cmdlet Parameters
@@ -140,15 +140,16 @@ namespace ViewAgentCommands
             set { collectionName = value; }
         }
         /// <summary>
-        /// Condition and Hash share position 1; only one of them is meant to be supplied.
+        /// Condition and Hash take position 1 in parameter sets of their own, so only one of them is
+        /// supplied.
         /// </summary>
-        [Parameter(Position = 1)]
+        [Parameter(Position = 1, ParameterSetName = "Condition")]
         public string Condition
         {
             get { return searchPattern; }
             set { searchPattern = value; }
         }
-        [Parameter(Position = 1)]
+        [Parameter(Position = 1, ParameterSetName = "Hash")]
         public Hashtable Hash
         {
             get { return searchHash; }

@@ -44,8 +44,12 @@ namespace ViewAgentCommands
                     if (value != null)
                     {
                         BsonDocument document = null;
-                        // Only a JSON string or a Hashtable is accepted; any other type leaves
-                        // document null.
+                        // Only a JSON string or a Hashtable, also wrapped in a PSObject, is
+                        // accepted; any other type is an error.
+                        if (value is PSObject)
+                        {
+                            value = ((PSObject)value).BaseObject;
+                        }
                         if (value is string)
                         {
                             document = BsonSerializer.Deserialize<BsonDocument>((string)value);
@@ -54,6 +58,8 @@ namespace ViewAgentCommands
                         {
                             document = new BsonDocument((Hashtable)value);
                         }
+                        else
+                            throw new Exception("Error in Insert-DBRecord Cmdlet. Value must be a JSON string or a Hashtable");
 
                         // Save inserts when no _id is present and replaces the stored record when
                         // one is, so the call doubles as an update.

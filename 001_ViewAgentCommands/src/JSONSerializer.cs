@@ -35,9 +35,8 @@ namespace ViewAgentCommands
                 {
                     return "null";
                 }
-                // objectType still says PSObject after unwrapping, so an array inside a PSObject
-                // is not treated as an array.
                 obj = pSObject.BaseObject;
+                objectType = obj.GetType();
             }
             if (objectType.IsArray)
             {
@@ -46,9 +45,7 @@ namespace ViewAgentCommands
                 if (obj != null)
                 {
                     bool first = true;
-                    // The cast needs a reference-type element array; a value-type array such as
-                    // int[] throws here.
-                    foreach (object item in (object[])obj)
+                    foreach (object item in (Array)obj)
                     {
                         if (item != null)
                         {

@@ -9,7 +9,7 @@ using MongoDB.Bson.Serialization;
 
 namespace ViewAgentCommands
 {
-    [Cmdlet(VerbsCommon.Remove, "DBRecords")]
+    [Cmdlet(VerbsCommon.Remove, "DBRecords", DefaultParameterSetName = "Condition")]
     public class RemoveCommand : PSCmdlet
     {
         #region Cmdlet Parameters
@@ -20,15 +20,16 @@ namespace ViewAgentCommands
             set { collectionName = value; }
         }
         /// <summary>
-        /// Condition and Hash share position 1; a string wins when both are set.
+        /// Condition and Hash take position 1 in parameter sets of their own, so only one of them is
+        /// supplied.
         /// </summary>
-        [Parameter(Position = 1)]
+        [Parameter(Position = 1, ParameterSetName = "Condition")]
         public string Condition
         {
             get { return searchPattern; }
             set { searchPattern = value; }
         }
-        [Parameter(Position = 1)]
+        [Parameter(Position = 1, ParameterSetName = "Hash")]
         public Hashtable Hash
         {
             get { return hash; }

@@ -1,3 +1,4 @@
+using System;
 using System.Management.Automation;
 using System.Management.Automation.Provider;
 using System.Management.Automation.Runspaces;
@@ -23,14 +24,14 @@ namespace ViewAgentCommands
         protected override void ProcessRecord()
         {
             base.ProcessRecord();
-            // Value is optional, so calling this without an argument throws here before anything
-            // is written.
-            this.WriteWarning(string.Format("Parameter type is {0}", value.GetType().ToString()));
+            // Value is optional; without it the output is JSON null.
+            Type valueType = value == null ? typeof(object) : value.GetType();
+            this.WriteWarning(string.Format("Parameter type is {0}", valueType.ToString()));
 
             var serializer = new JSONSerializer();
             // Starting at level 1 with the default limit of 4 allows nested arrays three levels
             // deep.
-            this.WriteObject(serializer.SerializeObject(value,value.GetType(),1));
+            this.WriteObject(serializer.SerializeObject(value,valueType,1));
         }
         #endregion
         #region Cmdlet Private fields

@@ -58,8 +58,12 @@ namespace ViewAgentCommands
                 if (coll != null && value != string.Empty)
                 {
                     QueryDocument query = null;
-                    // Condition may be a JSON string or a Hashtable; any other type leaves query
-                    // null.
+                    // Condition may be a JSON string or a Hashtable, also wrapped in a PSObject;
+                    // any other type is an error.
+                    if (condition is PSObject)
+                    {
+                        condition = ((PSObject)condition).BaseObject;
+                    }
                     if (condition is string)
                     {
                         query = BsonSerializer.Deserialize<QueryDocument>((string)condition);
@@ -68,6 +72,8 @@ namespace ViewAgentCommands
                     {
                         query = new QueryDocument((Hashtable)condition);
                     }
+                    else
+                        throw new Exception("Error in Update-DBRecord Cmdlet. Condition must be a JSON string or a Hashtable");
                     
                     UpdateDocument updateDoc;
                     // With -SetMode, Value holds plain fields wrapped in $set, so fields that are

@@ -100,6 +100,7 @@ namespace WelmeTec
                     catch{}
                 }
 
+                key.Close();
             }
             
         }

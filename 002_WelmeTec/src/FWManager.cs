@@ -140,7 +140,7 @@ namespace WelmeTec
                 return true;
             }
 
-            if ( !IsPortOpened(portNumber))
+            if (!IsVistaOrSeven() && !IsPortOpened(portNumber))
             {                
                 logger.Write("FWManager: Closing firewall port {0}. Port already closed. Operation skipped", portNumber);
                 return true;
@@ -152,28 +152,28 @@ namespace WelmeTec
             }
             else
             {
-                ClosePortXP();
+                ClosePortXP(portNumber);
             }
 
             return true;
         }
 
-        public void ClosePortXP()
+        public void ClosePortXP(int portNumber)
         {
             INetFwProfile CurrentProfile = fwManager.LocalPolicy.CurrentProfile;
 
             INetFwOpenPorts ports = CurrentProfile.GloballyOpenPorts;
             try
             {
-                ports.Remove(config.Port, NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);
+                ports.Remove(portNumber, NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);
             }
             catch (Exception ex)
             {
-                logger.Write("FWManager: Closing firewall port {0}. Operation failed. Reason: {1}", config.Port, ex.Message);
+                logger.Write("FWManager: Closing firewall port {0}. Operation failed. Reason: {1}", portNumber, ex.Message);
                 throw new Exception(ex.Message);
             }
 
-            logger.Write("FWManager: Firewall port {0} closed.", config.Port);
+            logger.Write("FWManager: Firewall port {0} closed.", portNumber);
            
         }
 

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.IO;
 using System.Management.Automation;
+using MongoDB.Bson;
 
 namespace WelmeTec
 {
@@ -54,11 +55,11 @@ namespace WelmeTec
 
         public void Stop()
         {
+           worker.Join();
            if (psManager != null)
            {
                psManager.Close();
            }
-           worker.Join();
         }
 
         public void Worker()
@@ -167,7 +168,7 @@ namespace WelmeTec
 
                     logger.Write("REQUEST: OPId[{0}] Thread[{1}] {2}", id, index, reqInfo);
                     logger.indent = 1;
-                    StreamWriter        writer = new StreamWriter(response2.OutputStream, Encoding.ASCII);
+                    StreamWriter        writer = new StreamWriter(response2.OutputStream, new UTF8Encoding(false));
                     try
                     {
                         string cmd = request.QueryString["cmd"].ToString();
@@ -229,14 +230,14 @@ namespace WelmeTec
                                                             }
                             catch (RuntimeException ex)
                             {
-                                string errorMessage = String.Format("\"{0}\"", ex.Message);
+                                string errorMessage = ex.Message.ToJson();
                                 responseString = String.Format(jsonPattern, "0", errorMessage);
                                 logger.Write("RuntimeException: Source {0}\n VDI_ERROR:{1}", ex.Source, ex.Message);
                                                                 logger.Write("OPId[{0}] Thread[{1}]  failed ... Results{2}", id, index, responseString);
                             }
                             catch (Exception ex)
                             {
-                                string errorMessage = String.Format("\"{0}\"", ex.Message);
+                                string errorMessage = ex.Message.ToJson();
                                 responseString = String.Format(jsonPattern, "null", errorMessage);
                                 logger.Write("GlobalException: Source {0}\n VDI_ERROR:{1}", ex.Source, ex.Message);                                
                                 logger.Write("OPId[{0}] Thread[{1}]  failed ... Results:{2}", id, index, responseString);

@@ -48,6 +48,7 @@ namespace System.Management.Automation
 
         public string VerbName { get; }
         public string NounName { get; }
+        public string DefaultParameterSetName { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
@@ -55,6 +56,7 @@ namespace System.Management.Automation
     {
         public int Position { get; set; }
         public bool Mandatory { get; set; }
+        public string ParameterSetName { get; set; }
     }
 
     public static class VerbsCommon
