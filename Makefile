@@ -12,7 +12,7 @@ test: stubs
 	node stubs/mongod/server.js & mongod=$$!; dotnet test Backend.slnx; status=$$?; kill $$mongod; exit $$status
 
 console: stubs
-	dotnet build 002_WelmeTec/WelmeTec.csproj
-	node stubs/mongod/server.js & cd 002_WelmeTec/bin/Debug/net48 && mono WelmeTec.exe -console
+	dotnet build WelmeTec/WelmeTec.csproj
+	node stubs/mongod/server.js & cd WelmeTec/bin/Debug/net48 && mono WelmeTec.exe -console
 
 .PHONY: stubs test console
