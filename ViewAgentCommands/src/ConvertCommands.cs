@@ -120,11 +120,7 @@ namespace ViewAgentCommands
             // checks below.
             if (obj is PSObject)
             {
-                PSObject pSObject = obj as PSObject;
-                if (pSObject != null)
-                {
-                    obj = pSObject.BaseObject;
-                }
+                obj = ((PSObject)obj).BaseObject;
             }
             if (obj is Hashtable)
             {
@@ -180,18 +176,17 @@ namespace ViewAgentCommands
                 object baseObject = obj;
                 if (obj != null)
                 {
-                    BsonDocument currentHashtable = null;
+                    BsonDocument document = null;
                     if (obj is PSObject)
                     {
-                        PSObject pSObject3 = obj as PSObject;
-                        baseObject = pSObject3.BaseObject;
+                        baseObject = ((PSObject)obj).BaseObject;
                     }
                     // Entries that are not Hashtables, after unwrapping, are skipped silently.
                     if (baseObject is Hashtable)
                     {
-                        currentHashtable = new BsonDocument(baseObject as Hashtable);
-                        currentHashtable.Remove("_id");
-                        docList.Add(currentHashtable);
+                        document = new BsonDocument(baseObject as Hashtable);
+                        document.Remove("_id");
+                        docList.Add(document);
                     }
                 }
             }

@@ -26,7 +26,7 @@ namespace ViewAgentCommands
         {
             base.ProcessRecord();
             MongoDBSingleton mongoDB = MongoDBSingleton.Instance;
-            MongoServer server = mongoDB.Sever;
+            MongoServer server = mongoDB.Server;
             // If there is no server handle, the cmdlet returns without output or an error, unlike
             // the other cmdlets.
             if (server != null)

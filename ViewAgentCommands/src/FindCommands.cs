@@ -39,7 +39,7 @@ namespace ViewAgentCommands
         {
             base.ProcessRecord();
             MongoDBSingleton mongoDB = MongoDBSingleton.Instance;
-            MongoServer server = mongoDB.Sever;
+            MongoServer server = mongoDB.Server;
             if (server != null)
             {
                 MongoDatabase database = server.GetDatabase(mongoDB.MongoDBName);
@@ -98,7 +98,7 @@ namespace ViewAgentCommands
         {
             base.ProcessRecord();
             MongoDBSingleton mongoDB = MongoDBSingleton.Instance;
-            MongoServer server = mongoDB.Sever;
+            MongoServer server = mongoDB.Server;
             if (server != null)
             {
                 MongoDatabase database = server.GetDatabase(mongoDB.MongoDBName);
@@ -161,7 +161,7 @@ namespace ViewAgentCommands
         {
             base.ProcessRecord();
             MongoDBSingleton mongoDB = MongoDBSingleton.Instance;
-            MongoServer server = mongoDB.Sever;
+            MongoServer server = mongoDB.Server;
             if (server != null)
             {
                 MongoDatabase database = server.GetDatabase(mongoDB.MongoDBName);
@@ -197,7 +197,7 @@ namespace ViewAgentCommands
                     }
 
                     //Return a singleton object if there is only one record
-                    if (result.Count() == 1)
+                    if (result.Count == 1)
                         this.WriteObject(result[0]);
                     else
                         this.WriteObject(result.ToArray());

@@ -32,7 +32,7 @@ namespace ViewAgentCommands
         {
             get { return instance; }
         }
-        public MongoServer Sever
+        public MongoServer Server
         {
             get { return server; }
         }

@@ -42,7 +42,7 @@ namespace ViewAgentCommands
         {
             base.ProcessRecord();
             MongoDBSingleton mongoDB = MongoDBSingleton.Instance;
-            MongoServer server = mongoDB.Sever;
+            MongoServer server = mongoDB.Server;
             if (server != null)
             {
                 MongoDatabase database = server.GetDatabase(mongoDB.MongoDBName);
