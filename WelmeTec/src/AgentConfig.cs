@@ -13,7 +13,7 @@ namespace WelmeTec
         private int threadCount = 5;
         private int maxLogFileSizeMB = 20;
         private string installationDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-        private bool needToAutorize = true;
+        private bool needToAuthorize = true;
         private readonly string version;
 
         static AgentConfig()
@@ -84,7 +84,7 @@ namespace WelmeTec
                 {
                     try
                     {
-                        needToAutorize = Boolean.Parse(authorizeValue.ToString());
+                        needToAuthorize = Boolean.Parse(authorizeValue.ToString());
                     }
                     catch
                     {}
@@ -125,7 +125,7 @@ namespace WelmeTec
         {
             get
             {
-                return needToAutorize;
+                return needToAuthorize;
             }
         }
 

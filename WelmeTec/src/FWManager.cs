@@ -52,17 +52,15 @@ namespace WelmeTec
                 return true;
             }
 
-            INetFwProfile CurrentProfile = fwManager.LocalPolicy.CurrentProfile;
+            INetFwProfile currentProfile = fwManager.LocalPolicy.CurrentProfile;
 
-            INetFwOpenPorts ports = CurrentProfile.GloballyOpenPorts;
+            INetFwOpenPorts ports = currentProfile.GloballyOpenPorts;
 
-            IEnumerable<INetFwOpenPort> enumerable = null;
+            IEnumerable<INetFwOpenPort> enumerable = ports.Cast<INetFwOpenPort>();
 
-            enumerable = ports.Cast<INetFwOpenPort>();
+            var openPort = enumerable.FirstOrDefault(x => x != null && x.Port == portNumber && x.Enabled);
 
-            var test = enumerable.FirstOrDefault(x => x != null && x.Port == portNumber && x.Enabled == true);
-
-            if (test == null)
+            if (openPort == null)
             {
                 return false;
             }
@@ -160,9 +158,9 @@ namespace WelmeTec
 
         public void ClosePortXP(int portNumber)
         {
-            INetFwProfile CurrentProfile = fwManager.LocalPolicy.CurrentProfile;
+            INetFwProfile currentProfile = fwManager.LocalPolicy.CurrentProfile;
 
-            INetFwOpenPorts ports = CurrentProfile.GloballyOpenPorts;
+            INetFwOpenPorts ports = currentProfile.GloballyOpenPorts;
             try
             {
                 ports.Remove(portNumber, NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);
@@ -201,7 +199,6 @@ namespace WelmeTec
         {
             get
             {
-                bool defRes = true;
                 bool res = false;
                 if (IsFirewallInstalled)
                 {
@@ -211,7 +208,7 @@ namespace WelmeTec
                     {
                         res = fwManager.LocalPolicy.CurrentProfile.FirewallEnabled;
                     }
-                    else if (isVistaOrSeven == defRes)
+                    else
                     {
                         INetFwPolicy2 policy = getCurrentPolicy();
 
@@ -227,7 +224,6 @@ namespace WelmeTec
                                 // If the firewall is disabled, no need to check further
                                 if (!res)
                                 {
-                                    res = false;
                                     break;
                                 }
                             }
@@ -261,11 +257,9 @@ namespace WelmeTec
 
         private INetFwPolicy2 getCurrentPolicy()
         {
-            INetFwPolicy2 policy;
             Type policyType = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
 
-            policy = (INetFwPolicy2)Activator.CreateInstance(policyType);
-            return policy;
+            return (INetFwPolicy2)Activator.CreateInstance(policyType);
         }
 
         public void SetPortStateVista7(Boolean state)
@@ -300,7 +294,7 @@ namespace WelmeTec
             {
                 firewallRule.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
                 firewallRule.Name = DALREDORVSA_AGENT_PORT_NAME;
-                firewallRule.Protocol = 6;
+                firewallRule.Protocol = (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
                 firewallRule.LocalPorts = config.Port.ToString();
                 firewallRule.InterfaceTypes = "All";
                 firewallRule.Enabled = state;

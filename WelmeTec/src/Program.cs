@@ -20,22 +20,22 @@ namespace WelmeTec
             }
             else if (args.Length == 1)
             {
-                InstallerService se = new InstallerService("WelmeTec", typeof(NV4VService));
+                InstallerService installer = new InstallerService("WelmeTec", typeof(NV4VService));
 
                 switch (args[0])
                 { 
                     case "-install":
-                        se.InstallService();
+                        installer.InstallService();
 
                         // Start the service 
-                        se.StartService();
+                        installer.StartService();
 
                         return;
                        
                     case "-uninstall":
                         // Uninstall the service 
-                        se.StopService();
-                        se.UninstallService();
+                        installer.StopService();
+                        installer.UninstallService();
 
                         return;
 

@@ -15,8 +15,8 @@ namespace WelmeTec
     internal class WorkerThread
     {
         const string jsonPattern = "{{\"success\":{0}, \"results\":{1}}}";
-        const string passwordPattern = "password\"\\s+:\\s+\"([^\"]+)\"";
-        const string passwordPattern2 = "password=([^&]+)";
+        const string resultsPasswordPattern = "password\"\\s+:\\s+\"([^\"]+)\"";
+        const string queryPasswordPattern = "password=([^&]+)";
 
         private readonly int                    index;
 
@@ -26,7 +26,7 @@ namespace WelmeTec
         private Logger                          logger;
         private PSManager                       psManager;
 
-        readonly char[] basicAuthDelimeter = new char[] {':'};
+        readonly char[] basicAuthDelimiter = new char[] {':'};
 
         private WindowsCridentialValidator      credValidator;
 
@@ -67,12 +67,12 @@ namespace WelmeTec
             WaitHandle[]  objs = new WaitHandle[] {server.ReadyEvent, server.StopEvent};
             while (WaitHandle.WaitAny(objs) == 0)
             {
-                HttpListenerContext doOperation;
+                HttpListenerContext context;
                 lock (contextQueue)
                 {
                     if (contextQueue.Count > 0)
                     {
-                        doOperation = contextQueue.Dequeue();
+                        context = contextQueue.Dequeue();
                         logger.Write("Processing request. Remain in queue {0} element(s)", contextQueue.Count);
                     }
                     else
@@ -84,7 +84,7 @@ namespace WelmeTec
 
                 try
                 {
-                    ProcessRequest(doOperation);
+                    ProcessRequest(context);
                 }
                 catch (Exception ex)
                 {
@@ -128,15 +128,15 @@ namespace WelmeTec
                 }
                 catch (Exception ex)
                 {
-                    HttpListenerResponse response = context.Response;
-                    response.Headers.Add("Content-Type", "text/plain");
+                    HttpListenerResponse unauthorizedResponse = context.Response;
+                    unauthorizedResponse.Headers.Add("Content-Type", "text/plain");
 
                     logger.Write("Authorization failed: {0}", ex.Message);
 
-                    response.StatusCode = (int)HttpStatusCode.Unauthorized;
+                    unauthorizedResponse.StatusCode = (int)HttpStatusCode.Unauthorized;
                     try
                     {
-                        response.Close();
+                        unauthorizedResponse.Close();
                     }
                     catch
                     {
@@ -148,13 +148,13 @@ namespace WelmeTec
 
             string reqInfo = request.HttpMethod + " " + request.Url;
 
-            HttpListenerResponse response2 = context.Response;
+            HttpListenerResponse response = context.Response;
 
             string responseString;
             try
             {
 
-                response2.Headers.Add("Content-Type", "text/plain");
+                response.Headers.Add("Content-Type", "text/plain");
 
                 responseString = "";
 
@@ -163,12 +163,12 @@ namespace WelmeTec
                     ulong id = server.CurrentOperation;
                     logger.indent = 0;
 
-                    Regex re    = new Regex(passwordPattern2, RegexOptions.IgnoreCase);
-                    reqInfo     = re.Replace(reqInfo, "password=******");
+                    Regex queryRe = new Regex(queryPasswordPattern, RegexOptions.IgnoreCase);
+                    reqInfo = queryRe.Replace(reqInfo, "password=******");
 
                     logger.Write("REQUEST: OPId[{0}] Thread[{1}] {2}", id, index, reqInfo);
                     logger.indent = 1;
-                    StreamWriter        writer = new StreamWriter(response2.OutputStream, new UTF8Encoding(false));
+                    StreamWriter        writer = new StreamWriter(response.OutputStream, new UTF8Encoding(false));
                     try
                     {
                         string cmd = request.QueryString["cmd"].ToString();
@@ -219,8 +219,8 @@ namespace WelmeTec
                                     responseString = String.Format(jsonPattern, "1", res);
                                 }
 
-                                Regex re1 = new Regex(passwordPattern);
-                                string wRes = re1.Replace(responseString, "password\" : \"******\"");
+                                Regex resultsRe = new Regex(resultsPasswordPattern);
+                                string wRes = resultsRe.Replace(responseString, "password\" : \"******\"");
 
                                 DateTime stopTime = DateTime.Now;
                                 TimeSpan duration = stopTime - startTime;
@@ -269,9 +269,9 @@ namespace WelmeTec
             finally
             {
                 // You must close the output stream to activate the request.
-                if (response2 != null)
+                if (response != null)
                 {
-                    ((IDisposable)response2).Dispose();
+                    ((IDisposable)response).Dispose();
                 }
             }
         }
@@ -331,7 +331,7 @@ namespace WelmeTec
                 throw new AuthorizationException("Authorization header wrong format, can't decode base64");
             }
 
-            string[] retVal = decodedData.Split(basicAuthDelimeter, 2);
+            string[] retVal = decodedData.Split(basicAuthDelimiter, 2);
 
             if (retVal.Length != 2)
             {
